@@ -63,7 +63,6 @@ namespace Intel.SBA.PCHealthCenter.Common
         public void Dispose()
         {
             Dispose(true);
-            GC.SuppressFinalize(this);
         }
 
         protected virtual void Dispose(bool disposing)

@@ -194,9 +194,16 @@ namespace Intel.SBA.PCHealthCenter.Common
                 _watcher = new Timer(
                     (o) =>
                     {
-                        using (new RevertToSelfContext())
+                        try
                         {
-                            _automaticUpdates.Settings.Refresh();
+                            using (new RevertToSelfContext())
+                            {
+                                _automaticUpdates.Settings.Refresh();
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            Logger.Error(e);
                         }
                         if (TaskUpdateEvent != null)
                         {
