@@ -39,7 +39,7 @@ namespace Intel.SBA.PCHealthCenter.Common
 
                     // check if there was a more updated check for updates
                     if ((_automaticUpdates.Results.LastSearchSuccessDate != null) &&
-                        ((_automaticUpdates.Results.LastSearchSuccessDate).GetType() == typeof(DateTime)))
+                        (_automaticUpdates.Results.LastSearchSuccessDate.GetType() == typeof(DateTime)))
                     {
                         lastTime = ((_automaticUpdates.Results.LastInstallationSuccessDate != null) &&
                             (lastTime.CompareTo(_automaticUpdates.Results.LastSearchSuccessDate) > 0)) ? lastTime : (DateTime)_automaticUpdates.Results.LastSearchSuccessDate;
