@@ -163,9 +163,6 @@ namespace Intel.SBA.PCHealthCenter.Common
 
             _automaticUpdates.Settings.ScheduledInstallationTime = TimeOfDay.Hours;
 
-            DayOfWeek = DayOfWeek;
-            TimeOfDay = TimeOfDay;
-
             _automaticUpdates.Settings.Save();            
         }
 
