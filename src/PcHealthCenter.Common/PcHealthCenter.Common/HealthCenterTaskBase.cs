@@ -27,13 +27,11 @@ namespace Intel.SBA.PCHealthCenter.Common
         public DayOfWeek DayOfWeek
         {
             get { return TaskData.DayOfWeek; }
-            set { TaskData.DayOfWeek = value; }
         }
 
         public TimeSpan TimeOfDay
         {
             get { return TaskData.TimeOfDay; }
-            set { TaskData.TimeOfDay = value; }
         }
 
         public abstract DateTime LastTimeTaskRun { get; }
